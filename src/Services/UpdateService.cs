@@ -1,0 +1,293 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Reflection;
+using System.Threading;
+using Solritro.Updater.Handler;
+using Microsoft.Win32;
+using NLog;
+using Solritro.Updater.Models;
+using Solritro.Updater.Helpers;
+using System.Diagnostics;
+
+namespace Solritro.Updater.Services
+{
+    internal class UpdateService
+    {
+        private Timer timer;
+
+        private ServiceConfig config;
+
+        private static string updaterPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        private static string configPath = updaterPath + "\\serviceconfig.tsc";
+
+        private const int taskTimeOut = 2000;
+
+
+        public UpdateService()
+        {
+        }
+
+        public void Start(bool force = false)
+        {
+            int runtimeStart = taskTimeOut;
+
+            if (force)
+            {
+                runtimeStart = 0;
+            }
+
+            int dueTime = 3600000;
+            timer = new Timer(Runner, null, runtimeStart, dueTime);
+        }
+
+        private void Runner(object state)
+        {
+            try
+            {
+                LoadConfig();
+
+                UpdateSolritro();
+
+                UpdateUpdater();
+            }
+            catch (Exception ex)
+            {
+                ex.TraceError(LogManager.GetCurrentClassLogger());
+                throw;
+            }
+
+        }
+
+        private void UpdateSolritro()
+        {
+            try
+            {
+
+                int lastbuild = SolritroCloudService.Getbuild(config.Tenant);
+                if (lastbuild == config.Build)
+                {
+                    LogMessage($"No newer Solritro build than {config.Build}", LogMessageType.Info);
+                    return;
+                }
+
+                var service = new AzureService(SolritroCloudService.GetToken(config.Tenant));
+
+                var artifact = service.GetArtifact($"example-org/Solritro/_apis/build/builds/{lastbuild}/artifacts");
+                if (artifact == null)
+                {
+                    LogMessage($"Could not find artifact for build {lastbuild}", LogMessageType.Error);
+                    return;
+                }
+
+                service.GetArtifactZip(artifact.resource.downloadUrl, updaterPath + $"\\release.zip");
+
+                var currentConfig = ConfigFileHandler.GetConfig(updaterPath, "configs.tsc");
+
+                var configFilePath = config.SolritroPath + "\\Web.config";
+                var savedConfig = currentConfig.GetConfig(configFilePath);
+
+                if (config.Build != 0)
+                {
+                    //get config from website
+                    WebConfigHandler.BackupWebConfig(configFilePath, ref savedConfig);
+
+                    ConfigFileHandler.StoreConfig(updaterPath, "configs.tsc", currentConfig);
+                }
+
+                DeploySolritro(config.SolritroPath);
+
+                WebConfigHandler.RestoreWebConfig(configFilePath, ref savedConfig);
+                config.Build = lastbuild;
+                UpdateConfig();
+
+                LogMessage($"Solritro updated to build {lastbuild}", LogMessageType.Info);
+            }
+            catch (Exception ex)
+            {
+                ex.TraceError(LogManager.GetCurrentClassLogger());
+
+            }
+        }
+
+        private void UpdateUpdater()
+        {
+            try
+            {
+                int latestUpdaterBuild = SolritroCloudService.GetUpdaterBuild(config.Tenant);
+                if (latestUpdaterBuild == config.UpdaterBuild)
+                {
+                    LogMessage($"No newer updater build than {config.UpdaterBuild}", LogMessageType.Info);
+                    return;
+                }
+
+                LogMessage($"Newer updater build available: {latestUpdaterBuild} (current: {config.UpdaterBuild})", LogMessageType.Info);
+
+                string updateZipPath = updaterPath + "\\updater-release.zip";
+                SolritroCloudService.DownloadUpdater(config.Tenant, updateZipPath);
+                LogMessage("Updater ZIP downloaded to " + updateZipPath, LogMessageType.Info);
+
+                string bootstrapperPath = updaterPath + "\\Solritro.Updater.Bootstrapper.exe";
+
+                // Extract bootstrapper from the update ZIP
+                ExtractBootstrapperFromZip(updateZipPath, bootstrapperPath);
+
+                if (File.Exists(bootstrapperPath))
+                {
+                    // Launch bootstrapper to continue the process
+                    LogMessage("Launching bootstrapper: " + bootstrapperPath, LogMessageType.Info);
+                    var psi = new ProcessStartInfo
+                    {
+                        FileName = bootstrapperPath,
+                        Arguments = "--updaterpath \"" + updaterPath + "\" --servicename Solritro.Updater",
+                        WindowStyle = ProcessWindowStyle.Hidden,
+                        CreateNoWindow = true
+                    };
+                    Process.Start(psi);
+                }
+                else
+                {
+                    LogMessage("Bootstrapper not found in update ZIP.", LogMessageType.Error);
+                    Environment.Exit(0);
+                }
+
+                // Update build version
+                config.UpdaterBuild = latestUpdaterBuild;
+                UpdateConfig();
+
+                // Exit the service
+                LogMessage("Exiting service for bootstrapper to apply update.", LogMessageType.Info);
+                Environment.Exit(0);
+            }
+            catch (Exception ex)
+            {
+                ex.TraceError(LogManager.GetCurrentClassLogger());
+            }
+        }
+
+        private static void ExtractBootstrapperFromZip(string zipPath, string bootstrapperPath)
+        {
+            try
+            {
+                using (FileStream stream = File.Open(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var archive = new ZipArchive(stream, ZipArchiveMode.Read, false))
+                {
+                    foreach (var entry in archive.Entries)
+                    {
+                        if (entry.Name == "Solritro.Updater.Bootstrapper.exe")
+                        {
+                            string targetPath = updaterPath + "/" + entry.FullName;
+                            string dir = Path.GetDirectoryName(targetPath);
+                            if (!Directory.Exists(dir))
+                                Directory.CreateDirectory(dir);
+
+                            entry.ExtractToFile(targetPath, true);
+                            LogMessage("Bootstrapper extracted from update ZIP.", LogMessageType.Info);
+                            return;
+                        }
+                    }
+                    LogMessage("Bootstrapper not found inside update ZIP.", LogMessageType.Error);
+                }
+            }
+            catch (Exception ex)
+            {
+                ex.TraceError(LogManager.GetCurrentClassLogger());
+            }
+        }
+
+        private static void DeploySolritro(string path)
+        {
+            FileStream stream = File.Open(updaterPath + $"\\release.zip", FileMode.Open, FileAccess.Read, FileShare.Read);
+            foreach (var entry in new ZipArchive(stream, ZipArchiveMode.Read, false).Entries)
+            {
+                var test = updaterPath + "/" + entry.FullName;
+
+                if (entry.Name == "Solritro.zip")
+                {
+                    entry.ExtractToFile(test.Replace("drop", ""), true);
+
+                    stream.Close();
+                    stream.Dispose();
+
+                    UnzipSolritro(path);
+
+                    CleanupFiles();
+                    break;
+                }
+            }
+
+        }
+
+            private static void CleanupFiles()
+            {
+                File.Delete(updaterPath + $"\\Solritro.zip");
+                File.Delete(updaterPath + $"\\release.zip");
+            }
+
+            private static void UnzipSolritro(string path)
+            {
+                FileStream stream = File.Open(updaterPath + $"\\Solritro.zip", FileMode.Open, FileAccess.Read, FileShare.Read);
+                foreach (var entry in new ZipArchive(stream, ZipArchiveMode.Read, false).Entries)
+                {
+                    var currentPath = path + "/" + entry.FullName;
+
+                    var file = Path.GetDirectoryName(currentPath);
+                    if (!Directory.Exists(file))
+                    {
+                        Directory.CreateDirectory(file);
+                    }
+
+                    if (entry.Name.ToString() != "" && !entry.Name.EndsWith(".pdb"))
+                    {
+                        entry.ExtractToFile(currentPath, true);
+                    }
+                }
+
+                stream.Close();
+                stream.Dispose();
+            }
+
+
+        private void LoadConfig()
+        {
+            if (!File.Exists(configPath))
+            {
+                config = new ServiceConfig();
+                LogMessage($"\"{configPath}\" Not Found!", LogMessageType.Error);
+                throw new FileNotFoundException($"\"{configPath}\" Not Found!");
+            }
+
+            config = Utf8Json.JsonSerializer.Deserialize<ServiceConfig>(File.ReadAllText(configPath));
+        }
+
+        private void UpdateConfig()
+        {
+            File.WriteAllText(configPath, Utf8Json.JsonSerializer.ToJsonString<ServiceConfig>(config));
+            LogMessage("Configuratie is bijgewerkt", LogMessageType.Info);
+        }
+
+        public static void LogMessage(string message, LogMessageType msgType = LogMessageType.Info)
+        {
+            switch (msgType)
+            {
+                case LogMessageType.Info:
+                    $"{DateTime.Now:HH:mm:fff.}: {message}".TraceInformation(LogManager.GetCurrentClassLogger());
+                    break;
+                case LogMessageType.Error:
+                    $"{DateTime.Now:HH:mm:fff.}: {message}".TraceError(LogManager.GetCurrentClassLogger());
+                    break;
+                case LogMessageType.Verbose:
+                    $"{DateTime.Now:HH:mm:fff.}: {message}".TraceInformation(LogManager.GetCurrentClassLogger());
+                    break;
+            }
+        }
+
+        public enum LogMessageType
+        {
+            Info,
+            Error,
+            Verbose
+        }
+
+    }
+}
