@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
@@ -41,7 +42,7 @@ namespace Solritro.Updater.Services
 
         private HttpRequestMessage CreateRequest(string url, HttpMethod method)
         {
-            var request = new HttpRequestMessage(method, $"https://dev.azure.com/{url}")
+            var request = new HttpRequestMessage(method, $"{ConfigurationManager.AppSettings["AzureDevOpsUrl"]}/{url}")
             {
                 Headers =
                 {

@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.IO;
 using System.Net.Http;
 using Solritro.Updater.Models;
@@ -10,7 +11,7 @@ namespace Solritro.Updater.Services
     {
         public static string GetToken(string tenantId)
         {
-            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://settings.api.example/api/Settings/ByName/AzureDevOpsToken");
+            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, ConfigurationManager.AppSettings["SettingsApiUrl"] + "/api/Settings/ByName/AzureDevOpsToken");
             httpRequestMessage.Headers.Add("TenantID", tenantId);
 
             var httpClient = new HttpClient();
@@ -19,7 +20,7 @@ namespace Solritro.Updater.Services
 
         public static int Getbuild(string tenantId)
         {
-            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://settings.api.example/api/Settings/ByName/SolritroBuildVersion");
+            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, ConfigurationManager.AppSettings["SettingsApiUrl"] + "/api/Settings/ByName/SolritroBuildVersion");
             httpRequestMessage.Headers.Add("TenantID", tenantId);
 
             var httpClient = new HttpClient();
@@ -28,7 +29,7 @@ namespace Solritro.Updater.Services
 
         public static int GetUpdaterBuild(string tenantId)
         {
-            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://settings.api.example/api/Settings/ByName/SolritroUpdaterBuildVersion");
+            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, ConfigurationManager.AppSettings["SettingsApiUrl"] + "/api/Settings/ByName/SolritroUpdaterBuildVersion");
             httpRequestMessage.Headers.Add("TenantID", tenantId);
 
             var httpClient = new HttpClient();
@@ -53,7 +54,7 @@ namespace Solritro.Updater.Services
 
         private static string GetUpdaterDownloadPath(string tenantId)
         {
-            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://settings.api.example/api/Settings/ByName/SolritroUpdaterDownloadPath");
+            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, ConfigurationManager.AppSettings["SettingsApiUrl"] + "/api/Settings/ByName/SolritroUpdaterDownloadPath");
             httpRequestMessage.Headers.Add("TenantID", tenantId);
 
             var httpClient = new HttpClient();

@@ -127,7 +127,7 @@ namespace Solritro.Updater.Services
                 SolritroCloudService.DownloadUpdater(config.Tenant, updateZipPath);
                 LogMessage("Updater ZIP downloaded to " + updateZipPath, LogMessageType.Info);
 
-                string bootstrapperPath = updaterPath + "\\Solritro.Updater.Bootstrapper.exe";
+                string bootstrapperPath = Path.Combine(updaterPath, "Solritro.Updater.Bootstrapper.exe");
 
                 // Extract bootstrapper from the update ZIP
                 ExtractBootstrapperFromZip(updateZipPath, bootstrapperPath);
