@@ -24,7 +24,7 @@ namespace Solritro.Updater.Tests
         private Process settingsServer;
         private Process azureServer;
 
-        public ServiceRun(int solritroBuild, int updaterBuild, string token = "secret")
+        public ServiceRun(int solritroBuild, int updaterBuild)
         {
             Directory.CreateDirectory(AppFolder);
             Directory.CreateDirectory(SiteFolder);
@@ -33,7 +33,7 @@ namespace Solritro.Updater.Tests
             {
                 File.Copy(Path.Combine(BuildFolder, file), Path.Combine(AppFolder, file));
             }
-            File.WriteAllText(Path.Combine(DataFolder, "settings.json"), Settings(token, solritroBuild, updaterBuild));
+            File.WriteAllText(Path.Combine(DataFolder, "settings.json"), Settings("secret", solritroBuild, updaterBuild));
         }
 
         public string AppFolder => Path.Combine(Root, "app");
@@ -64,26 +64,26 @@ namespace Solritro.Updater.Tests
         }
 
         /// <summary>
-        /// Starts the stand-in and the service. With azureSettings, Azure DevOps is a second stand-in
-        /// whose settings.json holds other tokens than the settings API hands out.
+        /// Starts the stand-in and the service. With settingsApiSettings, the settings API is a second
+        /// stand-in that serves those settings, while Azure DevOps stays on the first.
         /// </summary>
-        public void Start(string azureSettings = null)
+        public void Start(string settingsApiSettings = null)
         {
-            settingsServer = StartServer(Port, DataFolder);
-            int azurePort = Port;
-            if (azureSettings != null)
+            azureServer = StartServer(Port, DataFolder);
+            int settingsPort = Port;
+            if (settingsApiSettings != null)
             {
-                var azureFolder = Path.Combine(Root, "azure");
-                Directory.CreateDirectory(azureFolder);
-                File.WriteAllText(Path.Combine(azureFolder, "settings.json"), azureSettings);
-                azurePort = FreePort();
-                azureServer = StartServer(azurePort, azureFolder);
+                var settingsFolder = Path.Combine(Root, "settings");
+                Directory.CreateDirectory(settingsFolder);
+                File.WriteAllText(Path.Combine(settingsFolder, "settings.json"), settingsApiSettings);
+                settingsPort = FreePort();
+                settingsServer = StartServer(settingsPort, settingsFolder);
             }
 
             var exeConfig = Path.Combine(AppFolder, "Solritro.Updater.exe.config");
             File.WriteAllText(exeConfig, File.ReadAllText(exeConfig)
-                .Replace("https://settings.api.example", $"http://127.0.0.1:{Port}")
-                .Replace("https://dev.azure.com", $"http://127.0.0.1:{azurePort}"));
+                .Replace("https://settings.api.example", $"http://127.0.0.1:{settingsPort}")
+                .Replace("https://dev.azure.com", $"http://127.0.0.1:{Port}"));
 
             Service = StartProcess("mono-service", $"--debug -l:{Path.Combine(Root, "service.lock")} Solritro.Updater.exe", AppFolder);
             Service.BeginOutputReadLine();

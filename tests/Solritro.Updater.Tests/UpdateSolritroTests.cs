@@ -69,11 +69,11 @@ namespace Solritro.Updater.Tests
         [Fact]
         public void WrongTokenDeploysNothing()
         {
-            using (var run = new ServiceRun(Build, 3, "wrong-token"))
+            using (var run = new ServiceRun(Build, 3))
             {
                 run.Config = new ServiceConfig { Tenant = ServiceRun.Tenant, SolritroPath = run.SiteFolder, Build = Build - 1, UpdaterBuild = 3 };
                 AddArtifact(run);
-                run.Start(run.Settings("secret", Build, 3));
+                run.Start(run.Settings("wrong-token", Build, 3));
                 run.WaitFor(() => run.Log.Contains("No newer updater build"));
 
                 Assert.Empty(Directory.GetFileSystemEntries(run.SiteFolder));
