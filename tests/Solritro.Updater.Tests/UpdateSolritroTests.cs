@@ -53,7 +53,6 @@ namespace Solritro.Updater.Tests
                 run.WaitFor(() => run.Log.Contains($"Solritro updated to build {Build}"));
 
                 Assert.Equal(Build, run.Config.Build);
-
                 Assert.True(File.Exists(Path.Combine(run.SiteFolder, "bin", "Solritro.dll")));
                 Assert.False(File.Exists(Path.Combine(run.SiteFolder, "bin", "Solritro.pdb")));
                 var webConfig = XDocument.Load(Path.Combine(run.SiteFolder, "Web.config"));
@@ -69,14 +68,14 @@ namespace Solritro.Updater.Tests
         [Fact]
         public void WrongTokenDeploysNothing()
         {
-            using (var run = new ServiceRun(Build, 3))
+            using (var run = Prepare(Build - 1))
             {
-                run.Config = new ServiceConfig { Tenant = ServiceRun.Tenant, SolritroPath = run.SiteFolder, Build = Build - 1, UpdaterBuild = 3 };
                 AddArtifact(run);
                 run.Start(run.Settings("wrong-token", Build, 3));
                 run.WaitFor(() => run.Log.Contains("No newer updater build"));
 
-                Assert.Empty(Directory.GetFileSystemEntries(run.SiteFolder));
+                Assert.Equal(new[] { Path.Combine(run.SiteFolder, "Web.config") }, Directory.GetFileSystemEntries(run.SiteFolder));
+                Assert.Equal(WebConfig("site", "false"), File.ReadAllText(Path.Combine(run.SiteFolder, "Web.config")));
                 Assert.Equal(Build - 1, run.Config.Build);
             }
         }
