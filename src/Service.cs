@@ -18,9 +18,9 @@ namespace Solritro.Updater
 
         protected override void OnStart(string[] args)
         {
-            try
-            {
-                new Thread(() => {
+            new Thread(() => {
+                try
+                {
                     Thread.CurrentThread.IsBackground = true;
 
                     if (worker == null)
@@ -28,13 +28,12 @@ namespace Solritro.Updater
                         worker = new UpdateService();
                     }
                     worker.Start();
-                }).Start();
-
-             }
-            catch (Exception ex)
-            {
-                ex.TraceError(LogManager.GetCurrentClassLogger());
-            }
+                }
+                catch (Exception ex)
+                {
+                    ex.TraceError(LogManager.GetCurrentClassLogger());
+                }
+            }).Start();
         }
 
 
@@ -42,6 +41,7 @@ namespace Solritro.Updater
         {
             if (worker != null)
             {
+                worker.Stop();
                 worker = null;
             }
 

@@ -67,13 +67,13 @@ namespace Solritro.Updater.Handler
                     {
                         Name = item.Attribute("name").Value,
                         ConnectionString = item.Attribute("connectionString").Value,
-                        ProviderName = item.Attribute("providerName").Value
+                        ProviderName = item.Attribute("providerName")?.Value
                     };
                     config.ConnectionsStrings.Add(settings);
                 }
 
                 settings.ConnectionString = item.Attribute("connectionString").Value;
-                settings.ProviderName = item.Attribute("providerName").Value;
+                settings.ProviderName = item.Attribute("providerName")?.Value;
                 // The connection string is left out of the console output; only name and provider
                 // are printed.
                 Console.WriteLine($"Name: [{settings.Name}] ProviderName: [{settings.ProviderName}]");
@@ -125,9 +125,10 @@ namespace Solritro.Updater.Handler
                     var settings = config.ConnectionsStrings.FirstOrDefault(x => !string.IsNullOrEmpty(x.Name) && x.Name.Equals(item.Attribute("name").Value, StringComparison.InvariantCultureIgnoreCase));
                     if (settings != null)
                     {
-                        // The file's element must already carry providerName and connectionString
-                        // attributes, or setting them throws.
-                        item.Attribute("providerName").Value = settings.ProviderName;
+                        // providerName is written as saved, or left out when the saved entry has none;
+                        // the file's element must already carry a connectionString attribute, or
+                        // setting it throws.
+                        item.SetAttributeValue("providerName", settings.ProviderName);
                         item.Attribute("connectionString").Value = settings.ConnectionString;
                         Console.WriteLine($"Name: [{settings.Name}] ProviderName: [{settings.ProviderName}]");
                     }

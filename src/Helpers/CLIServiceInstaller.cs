@@ -23,14 +23,16 @@ namespace Solritro.Updater.Helpers
                 return null;
             }
         }
-        private static void Process(string[] args)
+        private static bool Process(string[] args)
         {
             try
             {
                 ManagedInstallerClass.InstallHelper(args);
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
         }    
 
@@ -74,8 +76,7 @@ namespace Solritro.Updater.Helpers
                 cliArgs.Insert(0, value);
             }
 
-            Process(cliArgs.ToArray());
-            return true;
+            return Process(cliArgs.ToArray());
         }
     }
 }

@@ -22,27 +22,30 @@ namespace Solritro.Updater.Helpers
         {
             // When no logger is passed, the class logger for this type is used.
             Logger = (Logger == null) ? logger : Logger;
+            int indentLevel = Trace.IndentLevel;
             while (_this != default(Exception))
             {
                 Trace.TraceError(MessageFormatEx, DateTime.Now, _this);
                 Logger.Error(_this);
-                // The assignment advances the loop, so the inner exception is logged here once and
-                // again at the top of the next pass.
+                // The assignment advances the loop; the inner exception itself is logged at the top
+                // of the next pass, after this marker.
                 if ((_this = _this.InnerException) != default(Exception))
                 {
-                    // Indent is never undone here, so each nested level shifts this and all later
-                    // Trace output one step further right.
+                    // Each nested level is indented one step further; the level is put back after
+                    // the loop.
                     Trace.Indent();
                     Trace.TraceInformation("InnerException:");
-                    Logger.Error(_this, "InnerException");
+                    Logger.Error("InnerException:");
                 }
             }
+            Trace.IndentLevel = indentLevel;
             Trace.Flush();
         }
 
         public static void TraceInformation(this Exception _this, Logger Logger = null)
         {
             Logger = (Logger == null) ? logger : Logger;
+            int indentLevel = Trace.IndentLevel;
             while (_this != default(Exception))
             {
                 Trace.TraceInformation(MessageFormatEx, DateTime.Now, _this);
@@ -51,15 +54,17 @@ namespace Solritro.Updater.Helpers
                 {
                     Trace.Indent();
                     Trace.TraceInformation("InnerException:");
-                    Logger.Info(_this, "InnerException");
+                    Logger.Info("InnerException:");
                 }
             }
+            Trace.IndentLevel = indentLevel;
             Trace.Flush();
         }
 
         public static void TraceWarning(this Exception _this, Logger Logger = null)
         {
             Logger = (Logger == null) ? logger : Logger;
+            int indentLevel = Trace.IndentLevel;
             while (_this != default(Exception))
             {
                 Trace.TraceWarning(MessageFormatEx, DateTime.Now, _this);
@@ -68,9 +73,10 @@ namespace Solritro.Updater.Helpers
                 {
                     Trace.Indent();
                     Trace.TraceInformation("InnerException:");
-                    Logger.Warn(_this, "InnerException");
+                    Logger.Warn("InnerException:");
                 }
             }
+            Trace.IndentLevel = indentLevel;
             Trace.Flush();
         }
 
@@ -81,6 +87,7 @@ namespace Solritro.Updater.Helpers
         public static void TraceFatal(this Exception _this, Logger Logger = null)
         {
             Logger = (Logger == null) ? logger : Logger;
+            int indentLevel = Trace.IndentLevel;
             while (_this != default(Exception))
             {
                 Trace.TraceWarning(MessageFormatEx, DateTime.Now, _this);
@@ -89,9 +96,10 @@ namespace Solritro.Updater.Helpers
                 {
                     Trace.Indent();
                     Trace.TraceInformation("InnerException:");
-                    Logger.Fatal(_this, "InnerException");
+                    Logger.Fatal("InnerException:");
                 }
             }
+            Trace.IndentLevel = indentLevel;
             Trace.Flush();
         }
 

@@ -41,6 +41,11 @@ namespace Solritro.Updater.Services
             timer = new Timer(Runner, null, runtimeStart, dueTime);
         }
 
+        public void Stop()
+        {
+            timer.Dispose();
+        }
+
         private void Runner(object state)
         {
             try
@@ -54,7 +59,6 @@ namespace Solritro.Updater.Services
             catch (Exception ex)
             {
                 ex.TraceError(LogManager.GetCurrentClassLogger());
-                throw;
             }
 
         }
@@ -148,7 +152,7 @@ namespace Solritro.Updater.Services
                 else
                 {
                     LogMessage("Bootstrapper not found in update ZIP.", LogMessageType.Error);
-                    Environment.Exit(0);
+                    Environment.Exit(1);
                 }
 
                 // Update build version
@@ -176,7 +180,7 @@ namespace Solritro.Updater.Services
                     {
                         if (entry.Name == "Solritro.Updater.Bootstrapper.exe")
                         {
-                            string targetPath = updaterPath + "/" + entry.FullName;
+                            string targetPath = bootstrapperPath;
                             string dir = Path.GetDirectoryName(targetPath);
                             if (!Directory.Exists(dir))
                                 Directory.CreateDirectory(dir);
@@ -197,25 +201,27 @@ namespace Solritro.Updater.Services
 
         private static void DeploySolritro(string path)
         {
-            FileStream stream = File.Open(updaterPath + $"\\release.zip", FileMode.Open, FileAccess.Read, FileShare.Read);
-            foreach (var entry in new ZipArchive(stream, ZipArchiveMode.Read, false).Entries)
+            using (FileStream stream = File.Open(updaterPath + $"\\release.zip", FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                var test = updaterPath + "/" + entry.FullName;
-
-                if (entry.Name == "Solritro.zip")
+                foreach (var entry in new ZipArchive(stream, ZipArchiveMode.Read, false).Entries)
                 {
-                    entry.ExtractToFile(test.Replace("drop", ""), true);
+                    var test = updaterPath + "/" + entry.FullName;
 
-                    stream.Close();
-                    stream.Dispose();
+                    if (entry.Name == "Solritro.zip")
+                    {
+                        entry.ExtractToFile(test.Replace("drop", ""), true);
 
-                    UnzipSolritro(path);
+                        stream.Close();
+                        stream.Dispose();
 
-                    CleanupFiles();
-                    break;
+                        UnzipSolritro(path);
+
+                        CleanupFiles();
+                        return;
+                    }
                 }
             }
-
+            throw new FileNotFoundException("Solritro.zip not found in release.zip");
         }
 
             private static void CleanupFiles()
@@ -226,25 +232,24 @@ namespace Solritro.Updater.Services
 
             private static void UnzipSolritro(string path)
             {
-                FileStream stream = File.Open(updaterPath + $"\\Solritro.zip", FileMode.Open, FileAccess.Read, FileShare.Read);
-                foreach (var entry in new ZipArchive(stream, ZipArchiveMode.Read, false).Entries)
+                using (FileStream stream = File.Open(updaterPath + $"\\Solritro.zip", FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    var currentPath = path + "/" + entry.FullName;
-
-                    var file = Path.GetDirectoryName(currentPath);
-                    if (!Directory.Exists(file))
+                    foreach (var entry in new ZipArchive(stream, ZipArchiveMode.Read, false).Entries)
                     {
-                        Directory.CreateDirectory(file);
-                    }
+                        var currentPath = path + "/" + entry.FullName;
 
-                    if (entry.Name.ToString() != "" && !entry.Name.EndsWith(".pdb"))
-                    {
-                        entry.ExtractToFile(currentPath, true);
+                        var file = Path.GetDirectoryName(currentPath);
+                        if (!Directory.Exists(file))
+                        {
+                            Directory.CreateDirectory(file);
+                        }
+
+                        if (entry.Name.ToString() != "" && !entry.Name.EndsWith(".pdb"))
+                        {
+                            entry.ExtractToFile(currentPath, true);
+                        }
                     }
                 }
-
-                stream.Close();
-                stream.Dispose();
             }
 
 
@@ -271,13 +276,13 @@ namespace Solritro.Updater.Services
             switch (msgType)
             {
                 case LogMessageType.Info:
-                    $"{DateTime.Now:HH:mm:fff.}: {message}".TraceInformation(LogManager.GetCurrentClassLogger());
+                    $"{DateTime.Now:HH:mm:ss.fff}: {message}".TraceInformation(LogManager.GetCurrentClassLogger());
                     break;
                 case LogMessageType.Error:
-                    $"{DateTime.Now:HH:mm:fff.}: {message}".TraceError(LogManager.GetCurrentClassLogger());
+                    $"{DateTime.Now:HH:mm:ss.fff}: {message}".TraceError(LogManager.GetCurrentClassLogger());
                     break;
                 case LogMessageType.Verbose:
-                    $"{DateTime.Now:HH:mm:fff.}: {message}".TraceInformation(LogManager.GetCurrentClassLogger());
+                    $"{DateTime.Now:HH:mm:ss.fff}: {message}".TraceInformation(LogManager.GetCurrentClassLogger());
                     break;
             }
         }

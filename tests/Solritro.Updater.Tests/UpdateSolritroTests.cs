@@ -25,7 +25,7 @@ namespace Solritro.Updater.Tests
             return "<configuration><appSettings>"
                 + $"<add key=\"Theme\" value=\"{value}\" /><add key=\"UpdateDatabase\" value=\"{updateDatabase}\" />"
                 + $"</appSettings><connectionStrings><add name=\"Db\" connectionString=\"Server={value}\" providerName=\"System.Data.SqlClient\" />"
-                + "</connectionStrings></configuration>";
+                + $"<add name=\"Log\" connectionString=\"Server={value}\" /></connectionStrings></configuration>";
         }
 
         private static void AddArtifact(ServiceRun run)
@@ -59,9 +59,10 @@ namespace Solritro.Updater.Tests
                 Assert.Equal("site", Value(webConfig, "key", "Theme", "value"));
                 Assert.Equal("true", Value(webConfig, "key", "UpdateDatabase", "value"));
                 Assert.Equal("Server=site", Value(webConfig, "name", "Db", "connectionString"));
+                Assert.Equal("Server=site", Value(webConfig, "name", "Log", "connectionString"));
                 var saved = ConfigFileHandler.GetConfig(run.AppFolder, "configs.tsc").SavedConfigs.Single();
                 Assert.Equal("site", saved.AppSettings.Single(x => x.Key == "Theme").Value);
-                Assert.Equal("Server=site", saved.ConnectionsStrings.Single().ConnectionString);
+                Assert.Equal(new[] { "Db=Server=site", "Log=Server=site" }, saved.ConnectionsStrings.Select(x => x.Name + "=" + x.ConnectionString));
             }
         }
 
@@ -94,12 +95,14 @@ namespace Solritro.Updater.Tests
         }
 
         [Fact]
-        public void MissingServiceConfigIsLogged()
+        public void MissingServiceConfigIsLoggedAndTheServiceKeepsRunning()
         {
             using (var run = new ServiceRun(Build, 3))
             {
                 run.Start();
                 run.WaitFor(() => run.Log.Contains("serviceconfig.tsc\" Not Found!"));
+
+                Assert.False(run.Service.WaitForExit(3000), "The service stopped after the missing config:\n" + run.Log);
             }
         }
     }

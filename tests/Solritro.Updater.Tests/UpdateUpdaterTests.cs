@@ -16,11 +16,13 @@ namespace Solritro.Updater.Tests
             return run;
         }
 
-        [Fact]
-        public void StartsTheBootstrapperAndExits()
+        [Theory]
+        [InlineData("Solritro.Updater.Bootstrapper.exe")]
+        [InlineData("updater/Solritro.Updater.Bootstrapper.exe")]
+        public void StartsTheBootstrapperAndExits(string entryName)
         {
             var bootstrapper = File.ReadAllBytes(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Solritro.Updater.Bootstrapper.exe"));
-            using (var run = Prepare(("Solritro.Updater.Bootstrapper.exe", bootstrapper)))
+            using (var run = Prepare((entryName, bootstrapper)))
             {
                 Assert.True(run.Service.WaitForExit(60000), run.Log);
                 var log = Path.Combine(run.AppFolder, "bootstrapper.log");
@@ -39,6 +41,7 @@ namespace Solritro.Updater.Tests
             {
                 Assert.True(run.Service.WaitForExit(60000), run.Log);
                 Assert.Contains("Bootstrapper not found", run.Log);
+                Assert.NotEqual(0, run.Service.ExitCode);
                 Assert.Equal(3, run.Config.UpdaterBuild);
             }
         }
