@@ -21,7 +21,7 @@ namespace Solritro.Updater.Services
         private static string updaterPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         private static string configPath = updaterPath + "\\serviceconfig.tsc";
 
-        private const int taskTimeOut = 2000;
+        private const int startDelay = 2000;
 
 
         public UpdateService()
@@ -30,15 +30,15 @@ namespace Solritro.Updater.Services
 
         public void Start(bool force = false)
         {
-            int runtimeStart = taskTimeOut;
+            int runtimeStart = startDelay;
 
             if (force)
             {
                 runtimeStart = 0;
             }
 
-            int dueTime = 3600000;
-            timer = new Timer(Runner, null, runtimeStart, dueTime);
+            int period = 3600000;
+            timer = new Timer(Runner, null, runtimeStart, period);
         }
 
         public void Stop()
