@@ -36,7 +36,7 @@ namespace Solritro.Updater.Services
             using (var client = new WebClient())
             {
                 client.Headers.Add("Authorization", $"Basic {Base64Encode(":" + token)}");
-                client.DownloadFile($"{url}",Path);
+                client.DownloadFile(url,Path);
             }
         }
 

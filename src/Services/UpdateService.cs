@@ -84,7 +84,7 @@ namespace Solritro.Updater.Services
                     return;
                 }
 
-                service.GetArtifactZip(artifact.resource.downloadUrl, updaterPath + $"\\release.zip");
+                service.GetArtifactZip(artifact.resource.downloadUrl, updaterPath + "\\release.zip");
 
                 var currentConfig = ConfigFileHandler.GetConfig(updaterPath, "configs.tsc");
 
@@ -180,12 +180,11 @@ namespace Solritro.Updater.Services
                     {
                         if (entry.Name == "Solritro.Updater.Bootstrapper.exe")
                         {
-                            string targetPath = bootstrapperPath;
-                            string dir = Path.GetDirectoryName(targetPath);
+                            string dir = Path.GetDirectoryName(bootstrapperPath);
                             if (!Directory.Exists(dir))
                                 Directory.CreateDirectory(dir);
 
-                            entry.ExtractToFile(targetPath, true);
+                            entry.ExtractToFile(bootstrapperPath, true);
                             LogMessage("Bootstrapper extracted from update ZIP.", LogMessageType.Info);
                             return;
                         }
@@ -201,15 +200,15 @@ namespace Solritro.Updater.Services
 
         private static void DeploySolritro(string path)
         {
-            using (FileStream stream = File.Open(updaterPath + $"\\release.zip", FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (FileStream stream = File.Open(updaterPath + "\\release.zip", FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 foreach (var entry in new ZipArchive(stream, ZipArchiveMode.Read, false).Entries)
                 {
-                    var test = updaterPath + "/" + entry.FullName;
+                    var extractPath = updaterPath + "/" + entry.FullName;
 
                     if (entry.Name == "Solritro.zip")
                     {
-                        entry.ExtractToFile(test.Replace("drop", ""), true);
+                        entry.ExtractToFile(extractPath.Replace("drop", ""), true);
 
                         stream.Close();
                         stream.Dispose();
@@ -226,25 +225,25 @@ namespace Solritro.Updater.Services
 
             private static void CleanupFiles()
             {
-                File.Delete(updaterPath + $"\\Solritro.zip");
-                File.Delete(updaterPath + $"\\release.zip");
+                File.Delete(updaterPath + "\\Solritro.zip");
+                File.Delete(updaterPath + "\\release.zip");
             }
 
             private static void UnzipSolritro(string path)
             {
-                using (FileStream stream = File.Open(updaterPath + $"\\Solritro.zip", FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (FileStream stream = File.Open(updaterPath + "\\Solritro.zip", FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     foreach (var entry in new ZipArchive(stream, ZipArchiveMode.Read, false).Entries)
                     {
                         var currentPath = path + "/" + entry.FullName;
 
-                        var file = Path.GetDirectoryName(currentPath);
-                        if (!Directory.Exists(file))
+                        var directory = Path.GetDirectoryName(currentPath);
+                        if (!Directory.Exists(directory))
                         {
-                            Directory.CreateDirectory(file);
+                            Directory.CreateDirectory(directory);
                         }
 
-                        if (entry.Name.ToString() != "" && !entry.Name.EndsWith(".pdb"))
+                        if (entry.Name != "" && !entry.Name.EndsWith(".pdb"))
                         {
                             entry.ExtractToFile(currentPath, true);
                         }
