@@ -14,10 +14,10 @@ namespace Solritro.Updater.Helpers
         public static string ExePath {
             get
             {
-                var Path = Assembly.GetEntryAssembly();
-                if (Path != null)
+                var entryAssembly = Assembly.GetEntryAssembly();
+                if (entryAssembly != null)
                 {
-                    return Path.Location;
+                    return entryAssembly.Location;
                 }
 
                 return null;
@@ -64,14 +64,13 @@ namespace Solritro.Updater.Helpers
             }
 
             List<string> cliArgs = new List<string>() { ExePath };
-            foreach(var arg in args.RawParameters)
+            foreach(System.Collections.DictionaryEntry entry in args.RawParameters)
             {
-                var entry = arg as System.Collections.DictionaryEntry?;
-                string value = "/" + entry.Value.Key?.ToString() + "=" + entry.Value.Value?.ToString();
-                var k = entry.Value.Key.ToString();
+                string value = "/" + entry.Key?.ToString() + "=" + entry.Value?.ToString();
+                var k = entry.Key.ToString();
                 if(k == "u" || k == "uninstall" || k=="i" || k == "install")
                 {
-                    value = "/" + entry.Value.Key?.ToString();
+                    value = "/" + entry.Key?.ToString();
                 }
                 cliArgs.Insert(0, value);
             }
