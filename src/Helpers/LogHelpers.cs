@@ -23,13 +23,13 @@ namespace Solritro.Updater.Helpers
             // When no logger is passed, the class logger for this type is used.
             Logger = (Logger == null) ? logger : Logger;
             int indentLevel = Trace.IndentLevel;
-            while (_this != default(Exception))
+            while (_this != null)
             {
                 Trace.TraceError(MessageFormatEx, DateTime.Now, _this);
                 Logger.Error(_this);
                 // The assignment advances the loop; the inner exception itself is logged at the top
                 // of the next pass, after this marker.
-                if ((_this = _this.InnerException) != default(Exception))
+                if ((_this = _this.InnerException) != null)
                 {
                     // Each nested level is indented one step further; the level is put back after
                     // the loop.
@@ -46,11 +46,11 @@ namespace Solritro.Updater.Helpers
         {
             Logger = (Logger == null) ? logger : Logger;
             int indentLevel = Trace.IndentLevel;
-            while (_this != default(Exception))
+            while (_this != null)
             {
                 Trace.TraceInformation(MessageFormatEx, DateTime.Now, _this);
                 Logger.Info(_this);
-                if ((_this = _this.InnerException) != default(Exception))
+                if ((_this = _this.InnerException) != null)
                 {
                     Trace.Indent();
                     Trace.TraceInformation("InnerException:");
@@ -65,11 +65,11 @@ namespace Solritro.Updater.Helpers
         {
             Logger = (Logger == null) ? logger : Logger;
             int indentLevel = Trace.IndentLevel;
-            while (_this != default(Exception))
+            while (_this != null)
             {
                 Trace.TraceWarning(MessageFormatEx, DateTime.Now, _this);
                 Logger.Warn(_this);
-                if ((_this = _this.InnerException) != default(Exception))
+                if ((_this = _this.InnerException) != null)
                 {
                     Trace.Indent();
                     Trace.TraceInformation("InnerException:");
@@ -88,11 +88,11 @@ namespace Solritro.Updater.Helpers
         {
             Logger = (Logger == null) ? logger : Logger;
             int indentLevel = Trace.IndentLevel;
-            while (_this != default(Exception))
+            while (_this != null)
             {
                 Trace.TraceWarning(MessageFormatEx, DateTime.Now, _this);
                 Logger.Fatal(_this);
-                if ((_this = _this.InnerException) != default(Exception))
+                if ((_this = _this.InnerException) != null)
                 {
                     Trace.Indent();
                     Trace.TraceInformation("InnerException:");
