@@ -20,17 +20,17 @@ namespace Solritro.Updater
                     if (Console.CapsLock) { ColorConsoleText.Write("{=Yellow}Warning: Capslock is ON{/}\n"); }
 
                     Console.Error.WriteLine("\r \n");
-                    ColorConsoleText.Write($"{{=Red}}    --install {{/}}\n");
-                    ColorConsoleText.Write($"{{=Yellow}}       Info:{{/}} This initializes the Updater.\n");
-                    ColorConsoleText.Write($"{{=Cyan}}    --username {{/}}\n");
-                    ColorConsoleText.Write($"{{=Yellow}}       Info:{{/}} The database/exact user.\n");
-                    ColorConsoleText.Write($"{{=Yellow}}       Example:{{/}} .\\admin \n");
-                    ColorConsoleText.Write($"{{=Cyan}}    --password {{/}}\n");
-                    ColorConsoleText.Write($"{{=Yellow}}       Info:{{/}} The database/exact user's password.\n");
-                    ColorConsoleText.Write($"{{=Yellow}}       Example:{{/}} MyPaSs! \n");
-                    ColorConsoleText.Write($"{{=Cyan}}    --uninstall {{/}}\n");
-                    ColorConsoleText.Write($"{{=Yellow}}       Info:{{/}} This removes the Updater service.\n");
-                    ColorConsoleText.Write($"{{=Yellow}}Having trouble? Please contact support.\n");
+                    ColorConsoleText.Write("{=Red}    --install {/}\n");
+                    ColorConsoleText.Write("{=Yellow}       Info:{/} This initializes the Updater.\n");
+                    ColorConsoleText.Write("{=Cyan}    --username {/}\n");
+                    ColorConsoleText.Write("{=Yellow}       Info:{/} The database/exact user.\n");
+                    ColorConsoleText.Write("{=Yellow}       Example:{/} .\\admin \n");
+                    ColorConsoleText.Write("{=Cyan}    --password {/}\n");
+                    ColorConsoleText.Write("{=Yellow}       Info:{/} The database/exact user's password.\n");
+                    ColorConsoleText.Write("{=Yellow}       Example:{/} MyPaSs! \n");
+                    ColorConsoleText.Write("{=Cyan}    --uninstall {/}\n");
+                    ColorConsoleText.Write("{=Yellow}       Info:{/} This removes the Updater service.\n");
+                    ColorConsoleText.Write("{=Yellow}Having trouble? Please contact support.\n");
                     ColorConsoleText.Write("{=Yellow}E-mail:{/} support@vendor.example\n");
                     ColorConsoleText.Write("{=Yellow}Phone:{/}  +31 00 000 0000\n\n\n");
                     return;
