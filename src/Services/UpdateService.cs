@@ -180,10 +180,6 @@ namespace Solritro.Updater.Services
                     {
                         if (entry.Name == "Solritro.Updater.Bootstrapper.exe")
                         {
-                            string dir = Path.GetDirectoryName(bootstrapperPath);
-                            if (!Directory.Exists(dir))
-                                Directory.CreateDirectory(dir);
-
                             entry.ExtractToFile(bootstrapperPath, true);
                             LogMessage("Bootstrapper extracted from update ZIP.", LogMessageType.Info);
                             return;
